@@ -27,7 +27,7 @@ public sealed class MainForm : Form
     private readonly System.Windows.Forms.Timer _importBlinkTimer = new() { Interval = 600 };
     private readonly System.Windows.Forms.Timer _autoFullscreenPollTimer = new() { Interval = 250 };
     private readonly WebView2 _webView = new() { Dock = DockStyle.Fill };
-    private readonly HttpClient _httpClient = new(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.All });
+    private readonly HttpClient _httpClient = new(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate });
 
     private readonly string _appDataDir;
     private readonly string _runtimeDir;
@@ -172,7 +172,7 @@ public sealed class MainForm : Form
             "<script\\s+id=[\"']AUTO_START[\"'][\\s\\S]*?</script>",
             string.Empty,
             RegexOptions.IgnoreCase);
-        viewer = viewer.Replace("__PRICE__", "Windows版", StringComparison.Ordinal);
+        viewer = viewer.Replace("__PRICE__", "Windows版");
 
         // These settings are written into localStorage before the viewer's own scripts run,
         // because the head placeholder sits ahead of them in the template.
