@@ -397,10 +397,9 @@ public sealed class MainForm : Form
                             cache[abs] = dataUri;
                         }
 
-                        // The first ordinal occurrence of the src text in the tag is replaced; if
-                        // the same text also appears earlier in the tag, in another attribute,
-                        // that earlier copy is the one replaced.
-                        var srcIndex = whole.IndexOf(src, StringComparison.Ordinal);
+                        // The src value is replaced at its own position in the tag, so the same
+                        // text in another attribute, such as alt, is left as it is.
+                        var srcIndex = mr.Groups[2].Index - mr.Index;
                         if (srcIndex >= 0)
                         {
                             replacedWhole = whole.Substring(0, srcIndex)

@@ -22,6 +22,9 @@ internal static class Ui
     // Mono's WindowsFormsSynchronizationContext posts to the first thread that used it, so every
     // test runs on this one thread.
     private static readonly BlockingCollection<Action> Work = new();
+    private static Action<Form>? _onDialog;
+    private static Form? _seenDialog;
+    private static string? _unexpectedDialog;
 
     static Ui()
     {
@@ -41,11 +44,27 @@ internal static class Ui
                 if (Directory.Exists(DataDir)) Directory.Delete(DataDir, true);
                 Directory.CreateDirectory(DataDir);
                 beforeStart?.Invoke();
+                _onDialog = null;
+                _unexpectedDialog = null;
+                // Modal windows block the test, so they are answered from this timer: by the
+                // test's handler, or closed and reported as unexpected.
+                using var dialogs = new System.Windows.Forms.Timer { Interval = 50 };
+                dialogs.Tick += (_, _) =>
+                {
+                    var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
+                    if (dialog == null || dialog == _seenDialog) return;
+                    _seenDialog = dialog;
+                    var handle = _onDialog ?? (d => { _unexpectedDialog = d.Text + string.Join(" ", d.Controls.Cast<Control>().Select(c => c.Text)); d.Close(); });
+                    _onDialog = null;
+                    handle(dialog);
+                };
+                dialogs.Start();
                 using var form = new MainForm();
                 form.Show();
                 var view = All<WebView2>(form).Single();
                 Pump(() => view.CoreWebView2?.Source.EndsWith("viewer_runtime.html") == true);
                 test(form, view.CoreWebView2!);
+                Assert.True(_unexpectedDialog == null, $"unexpected dialog {_unexpectedDialog}");
                 form.Close();
             }
             catch (Exception e)
@@ -64,27 +83,24 @@ internal static class Ui
         var end = DateTime.UtcNow.AddSeconds(10);
         while (!until())
         {
+            Assert.True(_unexpectedDialog == null, $"unexpected dialog {_unexpectedDialog}");
             Assert.True(DateTime.UtcNow < end, "timed out waiting on the UI");
             Application.DoEvents();
             Thread.Sleep(10);
         }
     }
 
-    /// <summary>Runs the action and answers the first modal window it opens: handle acts on it, or
-    /// it is closed. Returns the window's caption.</summary>
+    /// <summary>Runs the action and answers the next modal window: handle acts on it, or it is
+    /// closed. Returns the window's caption.</summary>
     public static string Modal(Action action, Action<Form>? handle = null)
     {
         string? caption = null;
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
+        _onDialog = dialog =>
         {
-            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
-            if (dialog == null || caption != null) return;
             caption = dialog.Text;
             if (handle != null) handle(dialog);
             else dialog.Close();
         };
-        timer.Start();
         action();
         Pump(() => caption != null);
         return caption!;
