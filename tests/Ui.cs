@@ -54,7 +54,7 @@ internal static class Ui
                     var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
                     if (dialog == null || dialog == _seenDialog) return;
                     _seenDialog = dialog;
-                    var handle = _onDialog ?? (d => { _unexpectedDialog = d.Text + string.Join(" ", d.Controls.Cast<Control>().Select(c => c.Text)); d.Close(); });
+                    var handle = _onDialog ?? (d => { _unexpectedDialog = d.Text; d.Close(); });
                     _onDialog = null;
                     handle(dialog);
                 };
