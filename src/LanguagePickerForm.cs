@@ -11,7 +11,6 @@ public sealed class LanguagePickerForm : Form
     private static readonly (string Tag, string Name)[] Languages =
     {
         ("ja", "日本語"), ("en", "English"), ("zh", "中文"), ("ko", "한국어"),
-        ("fr", "Français"), ("de", "Deutsch"), ("es", "Español"),
     };
 
     private readonly ListBox _list = new() { Dock = DockStyle.Fill, IntegralHeight = false };
@@ -23,7 +22,7 @@ public sealed class LanguagePickerForm : Form
         StartPosition = FormStartPosition.CenterParent;
         MinimizeBox = false;
         MaximizeBox = false;
-        ClientSize = new Size(320, 300);
+        ClientSize = new Size(320, 240);
         Font = new Font(Font.FontFamily, 12f);
 
         _list.Items.AddRange(Languages.Select(l => (object)$"{l.Name} ({l.Tag})").ToArray());

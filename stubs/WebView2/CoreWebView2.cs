@@ -8,9 +8,9 @@ using System.Threading.Tasks;
 
 namespace Microsoft.Web.WebView2.Core;
 
-public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
+public enum CoreWebView2HostResourceAccessKind { Allow }
 
-public enum CoreWebView2ContextMenuItemKind { Command, CheckBox, Radio, Separator, Submenu }
+public enum CoreWebView2ContextMenuItemKind { Command }
 
 public class CoreWebView2Environment
 {
