@@ -9,18 +9,12 @@ namespace Microsoft.Web.WebView2.WinForms;
 
 public class WebView2 : Control
 {
-    private Uri? _source;
-
     public CoreWebView2 CoreWebView2 { get; private set; } = null!;
 
     public Uri? Source
     {
-        get => CoreWebView2 is { Source: var s } && s.Length > 0 ? new Uri(s) : _source;
-        set
-        {
-            _source = value;
-            if (value != null) CoreWebView2?.Navigate(value.AbsoluteUri);
-        }
+        get => CoreWebView2 == null ? null : new Uri(CoreWebView2.Source);
+        set { if (value != null) CoreWebView2?.Navigate(value.AbsoluteUri); }
     }
 
     public Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
