@@ -561,6 +561,9 @@ public sealed class MainForm : Form
     {
         try
         {
+            // Only the app's own pages may drive it; a remote page shown in the view is ignored.
+            if (!Uri.TryCreate(e.Source, UriKind.Absolute, out var origin)
+                || !string.Equals(origin.Host, VirtualHost, StringComparison.OrdinalIgnoreCase)) return;
             var json = e.WebMessageAsJson;
             var msg = JsonSerializer.Deserialize<BridgeMessage>(json, new JsonSerializerOptions
             {

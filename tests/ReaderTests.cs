@@ -23,7 +23,7 @@ public class ReaderTests
     });
 
     [Fact]
-    public void Translated_book_is_saved_with_its_language_and_bad_base64_changes_nothing() => Ui.Run((_, core) =>
+    public void Translated_book_is_saved_with_its_language_and_bad_base64_or_a_remote_page_changes_nothing() => Ui.Run((_, core) =>
     {
         var book = Convert.ToBase64String(Encoding.UTF8.GetBytes("<p>Rain</p>"));
         Assert.Equal("保存完了", Ui.Modal(() => Ui.Post(core, "saveTranslatedBook", book, "en")));
@@ -32,6 +32,11 @@ public class ReaderTests
 
         Assert.Equal("保存失敗", Ui.Modal(() => Ui.Post(core, "saveTranslatedBook", "not base64!", "fr")));
         Assert.Equal("<p>Rain</p>", Ui.Saved("saved-book.html"));
+        Assert.Contains("\"BookLanguageTag\":\"en\"", Ui.Saved("appstate.json"));
+
+        // A remote page shown in the view cannot save over the book.
+        core.Navigate("https://www.aozora.gr.jp/");
+        Ui.Post(core, "saveTranslatedBook", book, "fr");
         Assert.Contains("\"BookLanguageTag\":\"en\"", Ui.Saved("appstate.json"));
     });
 

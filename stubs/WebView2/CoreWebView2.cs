@@ -73,9 +73,9 @@ public class CoreWebView2
         return Task.FromResult("null");
     }
 
-    /// <summary>Acts as the page's chrome.webview.postMessage with an object already in JSON.</summary>
+    /// <summary>Acts as the current page's chrome.webview.postMessage with an object already in JSON.</summary>
     public void PostWebMessageFromPage(string webMessageAsJson)
-        => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(webMessageAsJson));
+        => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Source, webMessageAsJson));
 
     /// <summary>Acts as a right click on the page with the given text selected; returns the menu to be shown.</summary>
     public IList<CoreWebView2ContextMenuItem> RequestContextMenu(string selectionText)
@@ -118,7 +118,13 @@ public class CoreWebView2NavigationCompletedEventArgs : EventArgs
 
 public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
 {
-    internal CoreWebView2WebMessageReceivedEventArgs(string webMessageAsJson) => WebMessageAsJson = webMessageAsJson;
+    internal CoreWebView2WebMessageReceivedEventArgs(string source, string webMessageAsJson)
+    {
+        Source = source;
+        WebMessageAsJson = webMessageAsJson;
+    }
+
+    public string Source { get; }
     public string WebMessageAsJson { get; }
 }
 
