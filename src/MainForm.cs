@@ -489,10 +489,6 @@ public sealed class MainForm : Form
             // catalogue keeps the normal menu.
             e.MenuItems.Clear();
 
-            var copyText = selected;
-            var searchText = selected;
-            var wordText = selected;
-
             var copyItem = _webView.CoreWebView2.Environment.CreateContextMenuItem(
                 "コピー",
                 null,
@@ -501,8 +497,8 @@ public sealed class MainForm : Form
             {
                 try
                 {
-                    if (!string.IsNullOrWhiteSpace(copyText))
-                        Clipboard.SetText(copyText);
+                    if (!string.IsNullOrWhiteSpace(selected))
+                        Clipboard.SetText(selected);
                 }
                 catch (Exception ex)
                 {
@@ -516,7 +512,7 @@ public sealed class MainForm : Form
                 CoreWebView2ContextMenuItemKind.Command);
             searchItem.CustomItemSelected += async (_, _) =>
             {
-                var query = (searchText ?? string.Empty).Trim();
+                var query = (selected ?? string.Empty).Trim();
                 if (string.IsNullOrWhiteSpace(query)) return;
                 // The short delay lets the context menu close before the browser is started; the
                 // form is checked again, since it may have closed during the wait.
@@ -534,7 +530,7 @@ public sealed class MainForm : Form
                 CoreWebView2ContextMenuItemKind.Command);
             wordItem.CustomItemSelected += async (_, _) =>
             {
-                var word = (wordText ?? string.Empty).Trim();
+                var word = (selected ?? string.Empty).Trim();
                 if (string.IsNullOrWhiteSpace(word)) return;
                 await Task.Delay(120);
                 if (IsDisposed) return;
