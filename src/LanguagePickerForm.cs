@@ -25,7 +25,7 @@ public sealed class LanguagePickerForm : Form
         ClientSize = new Size(320, 240);
         Font = new Font(Font.FontFamily, 12f);
 
-        _list.Items.AddRange(Languages.Select(l => (object)$"{l.Name} ({l.Tag})").ToArray());
+        _list.Items.AddRange(Languages.Select(l => $"{l.Name} ({l.Tag})").ToArray());
         _list.SelectedIndex = Math.Max(0, Array.FindIndex(Languages, l => l.Tag == currentTag));
 
         var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Width = 100 };
