@@ -12,7 +12,7 @@ namespace AozoraSite;
 
 public static class SiteServer
 {
-    /// <summary>Starts serving the site/ folder on the given loopback port; stop it with the listener's Stop.</summary>
+    /// <summary>Starts serving the site/ folder on the given port; stop it with the listener's Stop.</summary>
     public static HttpListener Start(int port)
     {
         var root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site");
